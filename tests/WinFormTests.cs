@@ -161,4 +161,84 @@ public class WinFormTests : IDisposable
 		Assert.True(form.IsDisposed || !form.Visible);
 		Assert.True(Pump(() => lost == 1));
 	}
+
+	[Fact]
+	public void EquipmentHandshakeRetriesUntilCommackIsZero()
+	{
+		form.Show();
+		Host(port, 1, -1, 0);
+		Assert.True(Pump(() => Status == "GEM communicating"));
+		Assert.Equal(3, Count(1, 13));
+	}
+
+	[Fact]
+	public void EquipmentHandshakeOnTheWire()
+	{
+		form.Show();
+		using (TcpClient peer = new TcpClient("127.0.0.1", port))
+		{
+			NetworkStream stream = peer.GetStream();
+			stream.Write(new byte[] { 0, 0, 0, 10, 0xFF, 0xFF, 0, 0, 0, 1, 0, 0, 0, 7 }, 0, 14);
+			byte[] frames = new byte[14 + 31];
+			Assert.True(Pump(() => peer.Available >= frames.Length));
+			stream.Read(frames, 0, frames.Length);
+			Assert.Equal(new byte[] { 0, 0, 0, 10, 0xFF, 0xFF, 0, 0, 0, 2, 0, 0, 0, 7 }, frames.Take(14));
+			byte[] s1f13 = { 0, 0, 0, 27, 0, 0, 0x81, 13, 0, 0, 1, 2, 0x41, 4, (byte)'M', (byte)'D', (byte)'L', (byte)'N', 0x41, 7, (byte)'S', (byte)'O', (byte)'F', (byte)'T', (byte)'R', (byte)'E', (byte)'V' };
+			Assert.Equal(s1f13, frames.Skip(14).Take(10).Concat(frames.Skip(28)));
+			byte[] s1f14 = { 0, 0, 0, 17, 0, 0, 1, 14, 0, 0, 0, 0, 0, 0, 1, 2, 0x21, 1, 0, 1, 0 };
+			Array.Copy(frames, 24, s1f14, 10, 4);
+			stream.Write(s1f14, 0, s1f14.Length);
+			Assert.True(Pump(() => Status == "GEM communicating"));
+		}
+	}
+
+	[Fact]
+	public void HostHandshakeGetsCommackZero()
+	{
+		form.Show();
+		AxswSecsX host = Host(port);
+		swSecsItem reply = Send(host, 1, 13).RootItem.get_Item(0);
+		Assert.Equal(14, replies[0].SecsFunction);
+		Assert.Equal(TxSecsItemType.SECS_BINARY, reply.get_Item(0).ItemType);
+		Assert.Equal(0, reply.get_Item(0).get_ElementAsLong(0));
+		Assert.Equal(new[] { "MDLN", "SOFTREV" }, new[] { reply.get_Item(1).get_Item(0).DataAsText, reply.get_Item(1).get_Item(1).DataAsText });
+		Assert.True(Pump(() => Status == "GEM communicating"));
+	}
+
+	[Fact]
+	public void AreYouThereAndAborts()
+	{
+		form.Show();
+		AxswSecsX host = Host(port);
+		Assert.Equal(0, Send(host, 1, 1).SecsFunction);
+		Assert.Equal("S2F0", Send(host, 2, 41).ToString());
+		Send(host, 1, 13);
+		swSecsMessage s1f2 = Send(host, 1, 1);
+		Assert.Equal(2, s1f2.SecsFunction);
+		Assert.Equal("SOFTREV", s1f2.RootItem.get_Item(0).get_Item(1).DataAsText);
+		swSecsMessage s2f0 = Send(host, 2, 41);
+		Assert.Equal("S2F0", s2f0.ToString());
+		Assert.Null(s2f0.RootItem.get_Item(0));
+		Assert.Null(Send(host, 2, 41, false));
+		Assert.Equal(2, Find<ListView>().Items.Cast<ListViewItem>().Count(r => r.SubItems[1].Text == "Sent S2F0"));
+	}
+
+	[Fact]
+	public void HeartBeatFailsAfterT3AndStopsWhenUnchecked()
+	{
+		control.T3 = 0.3;
+		Timer("HeartBeatTimer").Interval = 500;
+		form.Show();
+		ClickHeartBeat();
+		Host(port, 0, 0);
+		Assert.True(Pump(() => Count(1, 1) >= 2));
+		answerS1F1 = false;
+		Assert.True(Pump(() => Status == "GEM not communicating"));
+		Assert.True(Pump(() => Count(1, 13) == 2 && Status == "GEM communicating"));
+		answerS1F1 = true;
+		ClickHeartBeat();
+		int heartbeats = Count(1, 1);
+		Pump(() => false, 600);
+		Assert.Equal(heartbeats, Count(1, 1));
+	}
 }
