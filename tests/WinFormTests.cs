@@ -241,4 +241,26 @@ public class WinFormTests : IDisposable
 		Pump(() => false, 600);
 		Assert.Equal(heartbeats, Count(1, 1));
 	}
+
+	[Fact]
+	public void PortSetupMovesTheSessionToTheNewPort()
+	{
+		form.Show();
+		Host(port);
+		int newPort = FreePort();
+		Timer closer = new Timer { Interval = 50, Enabled = true };
+		closer.Tick += (s, e) =>
+		{
+			Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "SECS Port Setup" && f.Owner == form);
+			if (dialog == null)
+				return;
+			closer.Dispose();
+			((AxswSecsXSettings)dialog.Controls.OfType<PropertyGrid>().Single().SelectedObject).Port = newPort;
+			dialog.Close();
+		};
+		Find<Button>("Port Setup").PerformClick();
+		Assert.True(Pump(() => lost == 1 && Status == "GEM Not communicating"));
+		Host(newPort);
+		Assert.True(Pump(() => Count(1, 13) == 1));
+	}
 }
