@@ -202,6 +202,7 @@ namespace AxswSecsGemX
 			catch (SocketException x)
 			{
 				Log("Cannot connect", x.Message);
+				client.Close();
 				retryAt = DateTime.Now.AddSeconds(RetrySeconds);
 			}
 			connecting = null;
