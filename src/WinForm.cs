@@ -181,9 +181,9 @@ namespace swSecsXCSharp
 
 		private void CommDelayTimer_Timer(object sender, System.EventArgs e)
 		{
-			// Builds S1F13 with a reply expected, an empty MDLN/SOFTREV list for the host role.
+			// Builds S1F13 with a reply expected and the equipment's MDLN/SOFTREV list.
 			// The timer stops after each send, so only one handshake is outstanding at a time;
-			// replies and errors restart it.
+			// a refused reply or an error restarts it.
 			swSecsGemX.swSecsTransaction trans = axswSecsX1.CreateTransaction(1,13,true);
 			swSecsGemX.swSecsItem item = trans.Primary.RootItem.AddNewItem();
 			swSecsGemX.swSecsItem subitem = item.AddNewItem();
@@ -313,7 +313,7 @@ namespace swSecsXCSharp
 		private void axswSecsX1_OnSecondarySent(object sender, AxswSecsGemX.IswSecsXEvents_OnSecondarySentEvent e)
 		{
 			// Sending our own S1F14 completes the handshake from this side, so the same state
-			// change is made as when the equipment's S1F14 accepts ours.
+			// change is made as when the host's S1F14 accepts ours.
 			if ((e.transaction.Secondary.SecsStream == 1) && (e.transaction.Secondary.SecsFunction == 14))
 			{
 				Communicating = true;
